@@ -1,0 +1,8 @@
+namespace Rennenor.RennenorClient.Rex
+{
+    class FileCatalog
+    {
+        public string[] fileList;
+        public int numFiles;
+    }
+}

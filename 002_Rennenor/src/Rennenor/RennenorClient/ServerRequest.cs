@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.Text;
+using System.Net;
+using System.IO;
+
+namespace Rennenor.RennenorClient
+{
+    static class ServerRequest
+    {
+        public static byte[] Get(string url)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebResponse response = null;
+
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException)
+            {
+                return null;
+            }
+
+            Stream input = response.GetResponseStream();
+            
+            List<byte> data = new List<byte>();
+            byte[] buffer = new byte[8192];
+            while (true)
+            {
+                int bytesRead = input.Read(buffer, 0, 8192);
+                if (bytesRead <= 0)
+                    break;
+
+                for (int i = 0; i < bytesRead; i++)
+                    data.Add(buffer[i]);
+            }
+
+            return data.ToArray();
+        }
+
+        public static string GetXML(string url)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebResponse response = null;
+
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException)
+            {
+                return "";
+            }
+
+            byte[] buffer = new byte[8192];
+            Stream input = response.GetResponseStream();
+            StringBuilder sb = new StringBuilder();
+            while (true)
+            {
+                int read = input.Read(buffer, 0, 8192);
+                if (read <= 0)
+                    break;
+
+                sb.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, read));
+            }
+
+            string retString = sb.ToString();
+        
+            return retString;
+        }
+
+    }
+}

@@ -1,0 +1,19 @@
+namespace Rennenor.RennenorClient.SlashXML.StringUtility
+{
+    public class StringCreation
+    {
+        public static string FromCSTRING(
+            char[] cstr)
+        {
+            int copyLength = 0;
+            for (int i = 0; i < cstr.Length; ++i)
+            {
+                if (cstr[i] == '\0')
+                    break;
+                copyLength++;
+            }
+            string str = new string(cstr, 0, copyLength);
+            return str;
+        }
+    }
+}
