@@ -711,7 +711,7 @@ namespace Rennenor.RennenorClient.Rex
 			while (bytesTransfered < numBytesToTransfer)
 			{
 				fs.Position = (long)startRead;
-				int bytesread = fs.Read(buf, 0, Math.Min((int)numBytesToTransfer, 8192));
+				int bytesread = fs.Read(buf, 0, (int)Math.Min(numBytesToTransfer - bytesTransfered, 8192));
 
 				if (bytesread <= 0)
 				{
@@ -923,7 +923,7 @@ namespace Rennenor.RennenorClient.Rex
 
 		private bool IsInsideExtractDir(string candidate)
 		{
-			string extractDir = Path.GetFullPath(localWorkingDir + "\\temp_extract").TrimEnd('\\', '/') + "\\";
+			string extractDir = Path.GetFullPath(localWorkingDir + "\\temp_extract").TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 			string fullPath = Path.GetFullPath(candidate);
 
 			return fullPath.StartsWith(extractDir, StringComparison.OrdinalIgnoreCase);
