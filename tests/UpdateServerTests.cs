@@ -98,8 +98,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(updatesDir + "-reply.xml"), reply.xmlReply);
             Patch patch = reply.patches[0];
             Assert.True(client.DownloadPatch(patch, Path.Combine(updatesDir, patch.version.ToString(), Path.GetFileName(patch.patchURL))));
-            Process fragmentSync = Process.Start("true");
-            fragmentSync.WaitForExit();
+            // FragmentSync is still running when the installer starts, and ends a moment later
+            Process fragmentSync = Process.Start("sleep", "2");
 
             ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] {
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Update_Installer.exe"),

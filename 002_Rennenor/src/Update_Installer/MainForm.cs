@@ -35,8 +35,7 @@ namespace Update_Installer
         {
             try
             {
-                Process.GetProcessById(Program.FiresyncProcessId);
-                return true;
+                return !Process.GetProcessById(Program.FiresyncProcessId).HasExited;
             }
             catch (ArgumentException)
             {
