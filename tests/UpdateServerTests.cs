@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using Rennenor.RennenorClient;
 using Xunit;
 
@@ -63,10 +62,10 @@ namespace Tests
 
             Assert.Equal(new[] { 2, 1 }, reply.patches.Select(p => p.id));
             Patch first = reply.patches[0];
-            byte[] file = File.ReadAllBytes(Path.Combine(dir, "p2.rex"));
+            string file = Path.Combine(dir, "p2.rex");
             Assert.Equal(serverUrl + "files/p2.rex", first.patchURL);
-            Assert.Equal(file.Length.ToString(), first.patchFileSize);
-            Assert.Equal(Md5Helper.ConvertMD5ByteArrToString(MD5.Create().ComputeHash(file)), first.patchHash);
+            Assert.Equal(new FileInfo(file).Length.ToString(), first.patchFileSize);
+            Assert.Equal(Md5Helper.ComputeMD5HashOnFile(file), first.patchHash);
             Assert.Equal(new[] { 2 }, client.QueryPatch("FragmentSync", "win32", 1, true).patches.Select(p => p.id));
         }
 
@@ -95,7 +94,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(appDir, "obsolete.txt"), "no longer used\n");
             Client client = StartServer(samplePatches);
             PatchReply reply = client.QueryPatch("FragmentSync", "win32", 1, false);
-            File.WriteAllText(Path.Combine(updatesDir + "-reply.xml"), reply.xmlReply);
+            string replyFile = updatesDir + "-reply.xml";
+            File.WriteAllText(replyFile, reply.xmlReply);
             Patch patch = reply.patches[0];
             Assert.True(client.DownloadPatch(patch, Path.Combine(updatesDir, patch.version.ToString(), Path.GetFileName(patch.patchURL))));
             // FragmentSync is still running when the installer starts, and ends a moment later
@@ -103,7 +103,7 @@ namespace Tests
 
             ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", new[] {
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Update_Installer.exe"),
-                fragmentSync.Id.ToString(), appDir, updatesDir, "1", updatesDir + "-reply.xml" }.Select(a => "\"" + a + "\"")));
+                fragmentSync.Id.ToString(), appDir, updatesDir, "1", replyFile }.Select(a => "\"" + a + "\"")));
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["http_proxy"] = serverUrl;

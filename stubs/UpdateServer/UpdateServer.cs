@@ -74,7 +74,7 @@ namespace UpdateServer
 
                 string status = "200 OK";
                 byte[] body;
-                string fileName = Path.GetFileName(url.AbsolutePath);
+                string filePath = Path.Combine(patchesFolder, Path.GetFileName(url.AbsolutePath));
                 if (url.AbsolutePath.EndsWith("/Ping.php"))
                 {
                     body = Reply(true, new XElement("data", new XElement("message", "Update server is up.")));
@@ -83,9 +83,9 @@ namespace UpdateServer
                 {
                     body = QueryPatch(url, patchesFolder);
                 }
-                else if (url.AbsolutePath.StartsWith("/files/") && File.Exists(Path.Combine(patchesFolder, fileName)))
+                else if (url.AbsolutePath.StartsWith("/files/") && File.Exists(filePath))
                 {
-                    body = File.ReadAllBytes(Path.Combine(patchesFolder, fileName));
+                    body = File.ReadAllBytes(filePath);
                 }
                 else
                 {
