@@ -73,6 +73,7 @@ namespace Tests
         public void DownloadPatchWritesThePatchBytes()
         {
             Client client = StartServer(samplePatches);
+            Assert.True(client.PingServer().result);
             Patch patch = client.QueryPatch("FragmentSync", "win32", 1, false).patches[0];
             string target = Path.Combine(TestFiles.NewDir(), "2", "patch.rex");
 

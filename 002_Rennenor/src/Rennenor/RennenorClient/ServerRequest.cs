@@ -34,6 +34,7 @@ namespace Rennenor.RennenorClient
                 for (int i = 0; i < bytesRead; i++)
                     data.Add(buffer[i]);
             }
+            response.Close();
 
             return data.ToArray();
         }
@@ -63,6 +64,7 @@ namespace Rennenor.RennenorClient
 
                 sb.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, read));
             }
+            response.Close();
 
             string retString = sb.ToString();
         
