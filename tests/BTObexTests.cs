@@ -8,11 +8,13 @@ namespace Tests
         class TestFileIO : BTObexFileIO
         {
             public bool HasSession { get { return btSession != null; } }
+            public bool HasProgress { get { return opProgress != null; } }
 
             public void Open()
             {
                 btSession = (BTOBEX.Session*)Module1.NewArray((uint)sizeof(BTOBEX.Session));
                 btSession->open = true;
+                opProgress = (BTOBEX.Progress*)Module1.NewArray((uint)sizeof(BTOBEX.Progress));
             }
 
             public char[] Marshal(string str)
@@ -41,6 +43,18 @@ namespace Tests
 
             Assert.False(fileIO.HasSession);
             Assert.False(fileIO.SetPathBackward());
+            fileIO.Dispose();
+        }
+
+        [Fact]
+        public void DisposeReleasesTheSessionAndTheProgressOnce()
+        {
+            TestFileIO fileIO = new TestFileIO();
+            fileIO.Open();
+            fileIO.Dispose();
+
+            Assert.False(fileIO.HasSession);
+            Assert.False(fileIO.HasProgress);
             fileIO.Dispose();
         }
 

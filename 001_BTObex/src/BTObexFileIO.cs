@@ -66,7 +66,10 @@ private void DestructUnManagedResources()
 {
   unsafe
   {
+      if(btSession != null)
+        Disconnect();
       Module1.delete((void*)opProgress);
+      opProgress = null;
   }
 }
 
