@@ -79,6 +79,7 @@ namespace Tests
 
             RexFileManager opened = Open(archive);
             Assert.True(opened.DeleteFile("root\\old", "x.txt"));
+            Assert.False(opened.DeleteFile("root\\old", "absent.txt"));
             Assert.False(opened.RemoveDirectory("root\\old"));
             opened.RemoveAllFilesInDir("root\\old");
             Assert.True(opened.RemoveDirectory("root\\old"));
@@ -91,6 +92,27 @@ namespace Tests
             Assert.Equal(first, File.ReadAllBytes(reopened.ExtractFileToLocalTemp("root\\kept", "first.bin")));
             Assert.Equal(second, File.ReadAllBytes(reopened.ExtractFileToLocalTemp("root\\kept", "second.bin")));
             Assert.True(new FileInfo(archive).Length < fullSize - 3);
+        }
+
+        [Fact]
+        public void RenameThatMeetsAnExistingDirectoryChangesNothing()
+        {
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            RexFileManager rex = NewArchive("root", "root\\a", "root\\a\\sub", "root\\b\\sub");
+            rex.AddFile("root\\a", Path.Combine(dir, "a.txt"), false, null);
+
+            Assert.False(rex.RenameDirectory("root\\a", "root\\b"));
+
+            Assert.Equal(new[] { "root\\a", "root\\a\\sub", "root\\b\\sub" }, rex.GetAllSubDirectories("root"));
+            Assert.Equal(new[] { "a.txt" }, rex.GetFilesInDir("root\\a"));
+        }
+
+        [Fact]
+        public void OverwriteFragmentPutsTheNewFragmentInPlaceOfTheOld()
+        {
+            Assert.Equal("root\\documents\\deep", PathString.OverwriteFragment("root\\docs\\deep", "documents", 0));
+            Assert.Equal("root\\docs\\deeper", PathString.OverwriteFragment("root\\docs\\deep", "deeper", 1));
+            Assert.Equal("root\\deep", PathString.OverwriteFragment("root\\docs\\deep", "", 0));
         }
 
         [Fact]

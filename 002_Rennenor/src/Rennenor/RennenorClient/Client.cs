@@ -227,6 +227,7 @@ namespace Rennenor.RennenorClient
             }
             catch (FileNotFoundException)
             {
+                backupPath = null; // nothing to restore on rollback
                 success = true; // nothing to do since file is already gone
             }
             catch (IOException e)
@@ -473,6 +474,7 @@ namespace Rennenor.RennenorClient
 
             if (!success)
             {
+                rfManager.CleanUpAndClose();
                 bool rollBackSuccess = PerformRollback(appRootDir, opLog);
                 return new PatchApplyResult(false, !rollBackSuccess, failedOnFile);
             }

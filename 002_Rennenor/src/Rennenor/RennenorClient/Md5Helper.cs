@@ -9,10 +9,11 @@ namespace Rennenor.RennenorClient
     {
         public static string ComputeMD5HashOnFile(string filename)
         {
+            FileStream fs = null;
             try
             {
                 string retVal = "";
-                FileStream fs = File.OpenRead(filename);
+                fs = File.OpenRead(filename);
                 byte[] md5hash = md5.ComputeHash(fs);
                 for (int i = 0; i < md5hash.Length; ++i)
                 {
@@ -23,21 +24,26 @@ namespace Rennenor.RennenorClient
             }
             catch (Exception e)
             {
+                if (fs != null)
+                    fs.Close();
                 return "00000000000000000000000000000000";
             }
         }
 
         public static byte[] ComputeMD5HashOnFileB(string filename)
         {
+            FileStream fs = null;
             try
             {
-                FileStream fs = File.OpenRead(filename);
+                fs = File.OpenRead(filename);
                 byte[] md5hash = md5.ComputeHash(fs);
                 fs.Close();
                 return md5hash;
             }
             catch (Exception e)
             {
+                if (fs != null)
+                    fs.Close();
                 return null;
             }
         }

@@ -54,6 +54,8 @@ namespace Rennenor.RennenorClient
             }
 
             byte[] buffer = new byte[8192];
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(8192)];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             Stream input = response.GetResponseStream();
             StringBuilder sb = new StringBuilder();
             while (true)
@@ -62,7 +64,7 @@ namespace Rennenor.RennenorClient
                 if (read <= 0)
                     break;
 
-                sb.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, read));
+                sb.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
             }
             response.Close();
 

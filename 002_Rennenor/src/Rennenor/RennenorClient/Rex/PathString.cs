@@ -77,7 +77,7 @@ namespace Rennenor.RennenorClient.Rex
             {
                 if (fragI == fragment)
                 {
-                    if (newPathFrag_i < _newPathFrag.Length)
+                    if (newPathFrag_i < _newPathFrag.Length && _path[i] != '\\' && _path[i] != '/')
                     {
                         _path[i] = _newPathFrag[newPathFrag_i++];
                     }
@@ -96,9 +96,9 @@ namespace Rennenor.RennenorClient.Rex
 
                         if (newPathFrag == "")
                         {
-                            firstPart[startByte2Keep - 1] = (char)0;
+                            Array.Resize(ref firstPart, startByte2Keep - 1);
                         }
-                        string firstPart_str = new string(firstPart);
+                        string firstPart_str = new string(firstPart) + newPathFrag.Substring(newPathFrag_i);
 
                         char[] lastPart = new char[_path.Length - i];
                         for (int z = 0; z < _path.Length - i; z++)
@@ -120,7 +120,7 @@ namespace Rennenor.RennenorClient.Rex
                 path_cur_i++;
             }
 
-            return Basic.CharArrToString(_path);
+            return Basic.CharArrToString(_path) + (fragI == fragment ? newPathFrag.Substring(newPathFrag_i) : "");
         }
 
         public static string GetFragment(string path, int fragment)

@@ -272,6 +272,18 @@ namespace Rennenor.RennenorClient.Rex
 		{
 			fileHasChanged = true;
 			
+			// Refuse before anything is renamed when a renamed path already exists.
+			for (int dirCounter = 0; dirCounter < dirList.Count; dirCounter++)
+			{
+				string curPath = ((RexFile.Directory)dirList[dirCounter]).Path;
+
+				if ((curPath == oldPath || PathString.IsSubDirectoryOf(oldPath, curPath)) && DoesDirListContain(newPath + curPath.Substring(oldPath.Length)))
+				{
+					// New directory already exists.
+					return false;
+				}
+			}
+
 			for (int dirCounter = 0; dirCounter < dirList.Count; dirCounter++)
 			{
 				RexFile.Directory curDir = (RexFile.Directory)dirList[dirCounter];
@@ -297,7 +309,7 @@ namespace Rennenor.RennenorClient.Rex
 				}
 				else if (PathString.IsSubDirectoryOf(oldPath, curDir.Path))
 				{
-					string newSubPath = curDir.Path.Replace(oldPath, "");
+					string newSubPath = curDir.Path.Substring(oldPath.Length);
 
 					newSubPath = newPath + newSubPath;
 					if (DoesDirListContain(newSubPath))
@@ -435,7 +447,14 @@ namespace Rennenor.RennenorClient.Rex
 				return false;
 			}
 
-			int fileIndex = (int)((RexFile.Directory)dirList[dirIndex]).GetFileIndex(filename).index;
+			RexFile.FileIndex fileIndexData = ((RexFile.Directory)dirList[dirIndex]).GetFileIndex(filename);
+
+			if (fileIndexData == null)
+			{
+				return false;
+			}
+
+			int fileIndex = (int)fileIndexData.index;
 
 			if (fileIndex < 0)
 			{
@@ -514,6 +533,7 @@ namespace Rennenor.RennenorClient.Rex
 				else
 				{
 					// The file already exists and overwriting was not requested.
+					fs.Close();
 					return false;
 				}
 			}
@@ -560,6 +580,7 @@ namespace Rennenor.RennenorClient.Rex
 
 			if (header.magicNum != fileMagicNum)
 			{
+				diskFileStream.Close();
 				return null;
 			}
 
@@ -758,8 +779,8 @@ namespace Rennenor.RennenorClient.Rex
 
 						TransferBytesWithinStream(fs, (long)file.fileSize, origStart, newStart);
 
-						origStart += (int)file.fileSize;
-						newStart += (int)file.fileSize;
+						origStart += (long)file.fileSize;
+						newStart += (long)file.fileSize;
 
 						RexFile.File nextFile = FindFirstFileThatStartsAtOrAfter(origStart);
 						long newHoleEnd = hole.start + (long)file.fileSize;

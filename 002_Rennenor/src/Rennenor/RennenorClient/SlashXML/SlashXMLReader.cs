@@ -48,7 +48,14 @@ namespace Rennenor.RennenorClient.SlashXML
 				return 0;
 			}
 
-			ArrayList childList = xmlStringTree.GetNode(path).child;
+			StringTreeNode node = xmlStringTree.GetNode(path);
+
+			if (node == null)
+			{
+				return 0;
+			}
+
+			ArrayList childList = node.child;
 
 			foreach (StringTreeNode child in childList)
 			{
@@ -56,8 +63,7 @@ namespace Rennenor.RennenorClient.SlashXML
 
 				if (indexOfLB == -1)
 				{
-						numChildren++;
-						break;
+						indexOfLB = child.name.Length;
 				}
 
 				string newName = child.name.Substring(0, indexOfLB);
@@ -84,9 +90,16 @@ namespace Rennenor.RennenorClient.SlashXML
 
 			StreamReader xmlreader = new StreamReader(fs);
 
-			StringTree _xmlStringTree = LoadXML(new XmlTextReader(xmlreader));
+			StringTree _xmlStringTree;
 
-			xmlreader.Close();
+			try
+			{
+				_xmlStringTree = LoadXML(new XmlTextReader(xmlreader));
+			}
+			finally
+			{
+				xmlreader.Close();
+			}
 
 			return _xmlStringTree;
 		}

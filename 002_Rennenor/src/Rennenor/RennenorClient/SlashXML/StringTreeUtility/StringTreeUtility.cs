@@ -140,7 +140,7 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
                             foundChildInPath = true;
                         }
                     }
-                    else
+                    if (!foundChildInPath)
                     {
                         for (int i = 0; i < curNode.child.Count; i++)
                         {

@@ -43,20 +43,21 @@ namespace Rennenor.RennenorClient.SlashXML.StringUtility
             {
                 if (pathFragCounter == fragment)
                 {
-                    if (newPathFragCounter < newPathFragArr.Length)
+                    if (newPathFragCounter < newPathFragArr.Length && charArr[i] != '\\' && charArr[i] != '/')
                     {
                         charArr[i] = newPathFragArr[newPathFragCounter++];
                     }
                     else
                     {
                         /* The new fragment is used up before the old
-                         * one ends. Just construct a new string
+                         * one ends, or the old one ends before the new
+                         * one is used up. Just construct a new string
                          * to be returned.
                          */
                         int splitPoint = i;
                         for (;i < charArr.Length;++i)
                         {
-                            if (charArr[i] == '\\')
+                            if (charArr[i] == '\\' || charArr[i] == '/')
                             {
                                 break;
                             }
@@ -66,7 +67,7 @@ namespace Rennenor.RennenorClient.SlashXML.StringUtility
                         {
                             first[j] = charArr[j];
                         }
-                        string firstStr = new string(first);
+                        string firstStr = new string(first) + newPathFrag.Substring(newPathFragCounter);
                         char[] second = new char[charArr.Length - i];
                         for (int j = 0; j < charArr.Length - i; ++j)
                         {
@@ -88,7 +89,7 @@ namespace Rennenor.RennenorClient.SlashXML.StringUtility
                 ++i;
                 ++tempCounter;
             }
-            return StringCreation.FromCSTRING(charArr);
+            return StringCreation.FromCSTRING(charArr) + (pathFragCounter == fragment ? newPathFrag.Substring(newPathFragCounter) : "");
         }
 
         public static string GetFragment(string path, int fragment)
