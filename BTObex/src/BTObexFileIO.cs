@@ -32,7 +32,7 @@ unsafe protected char* MarshalStringToCStr(string str)
 
     // Copies UTF-16 code units one by one without any encoding conversion.
     for(i = 0; i < str.Length; i++)
-      cStr[i] = (char)str[i];
+      cStr[i] = str[i];
 
     // Null terminate the string
     cStr[str.Length] = '\0';
@@ -48,7 +48,7 @@ unsafe protected void DeleteMarshaledCStr(char* str)
 {
     // We allocated the array using new[]
     // Thus we must free the memory as such
-    Module1.DeleteArray((void*)str);     
+    Module1.DeleteArray(str);     
     str = null;
 }
 
@@ -68,7 +68,7 @@ private void DestructUnManagedResources()
   {
       if(btSession != null)
         Disconnect();
-      Module1.delete((void*)opProgress);
+      Module1.delete(opProgress);
       opProgress = null;
   }
 }
@@ -98,8 +98,7 @@ public bool SetPathBackward()
 {
   unsafe
   {
-    bool success = Module1.IsObexSessionReady(btSession);
-    return success;
+    return Module1.IsObexSessionReady(btSession);
   }
 }
 
