@@ -243,8 +243,7 @@ namespace Rennenor.RennenorClient
 
             if (success)
             {
-                OperationLog opLog = (OperationLog)opParams.opLog;
-                opLog.PushOp(
+                opParams.opLog.PushOp(
                     new OperationEntry(
                         opParams.opType, 
                         opParams.targetFilePath, 
@@ -279,8 +278,7 @@ namespace Rennenor.RennenorClient
 
             if (success)
             {
-                OperationLog opLog = (OperationLog)opParams.opLog;
-                opLog.PushOp(
+                opParams.opLog.PushOp(
                     new OperationEntry(opParams.opType, opParams.targetFilePath, opParams.patchFilePath, null)
                 );
             }
@@ -321,7 +319,7 @@ namespace Rennenor.RennenorClient
                 return false;
             }
 
-            ((OperationLog)opParams.opLog).PushOp(
+            opParams.opLog.PushOp(
                 new OperationEntry(opParams.opType, opParams.targetFilePath, opParams.patchFilePath, backupFile)
             );
             
@@ -399,7 +397,7 @@ namespace Rennenor.RennenorClient
                 string opTarget = tree.GetDataAt(head + "target");
 
                 string opPatch = tree.GetDataAt(head + "patch");
-                string patchFilePath = appRootDir + opTarget;
+                string targetFilePath = appRootDir + opTarget;
 
                 string extractedPatchFile = null;
                 if (opPatch != null && opPatch != "null")
@@ -447,7 +445,7 @@ namespace Rennenor.RennenorClient
                 opParams.backupDir = backupDir;
                 opParams.opType = opType;
                 opParams.opTarget = opTarget;
-                opParams.targetFilePath = patchFilePath;
+                opParams.targetFilePath = targetFilePath;
                 opParams.patchFilePath = extractedPatchFile;
 
                 if (opType.ToLower() == "delete")
@@ -456,16 +454,18 @@ namespace Rennenor.RennenorClient
                     if (deleteOpSuccess)
                         continue;
                     else
-                        failedOnFile = patchFilePath;
+                    {
+                        failedOnFile = targetFilePath;
                         success = false;
                         break;
+                    }
                 }
                 else if (opType.ToLower() == "replace")
                 {
                     bool replaceOpSuccess = PerformReplaceOp(opParams);
                     if (!replaceOpSuccess)
                     {
-                        failedOnFile = patchFilePath;
+                        failedOnFile = targetFilePath;
                         success = false;
                         break;
                     }
