@@ -68,9 +68,7 @@ namespace Rennenor.RennenorClient
             }
             response.Close();
 
-            string retString = sb.ToString();
-        
-            return retString;
+            return sb.ToString();
         }
 
     }

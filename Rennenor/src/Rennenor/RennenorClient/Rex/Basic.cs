@@ -16,8 +16,7 @@ namespace Rennenor.RennenorClient.Rex
             {
                 newcstr[i] = cstr[i];
             }
-            string retVal = new string(newcstr);
-            return retVal;
+            return new string(newcstr);
         }
 
         public static void AddToByteArr(byte[] arr, byte[] extra, ref int counter)

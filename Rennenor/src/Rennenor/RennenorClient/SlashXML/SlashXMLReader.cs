@@ -108,9 +108,7 @@ namespace Rennenor.RennenorClient.SlashXML
 		{
 			StringReader sreader = new StringReader(xmlText);
 
-			StringTree _xmlStringTree = LoadXML(new System.Xml.XmlTextReader(sreader));
-
-			return _xmlStringTree;
+			return LoadXML(new System.Xml.XmlTextReader(sreader));
 		}
 
 		public StringTree LoadXML(XmlTextReader xmlReader)

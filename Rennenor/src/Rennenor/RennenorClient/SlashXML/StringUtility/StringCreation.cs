@@ -12,8 +12,7 @@ namespace Rennenor.RennenorClient.SlashXML.StringUtility
                     break;
                 copyLength++;
             }
-            string str = new string(cstr, 0, copyLength);
-            return str;
+            return new string(cstr, 0, copyLength);
         }
     }
 }
