@@ -26,25 +26,25 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
 
     class StringTree
     {
-        private StringTreeNode parent;
+        private StringTreeNode root;
         private StringTreeNode lastNodeAccessed;
 
         private ArrayList indexedPaths = new ArrayList();
 
         public StringTree()
         {
-            parent = null;
+            root = null;
             lastNodeAccessed = null;
         }
 
-        private bool Init(string parentName, string parentData)
+        private bool Init(string rootName, string rootData)
         {
-            parent = new StringTreeNode();
-            parent.name = parentName;
-            parent.data = parentData;
-            parent.child = new ArrayList();
+            root = new StringTreeNode();
+            root.name = rootName;
+            root.data = rootData;
+            root.child = new ArrayList();
 
-            lastNodeAccessed = parent;
+            lastNodeAccessed = root;
 
             return true;
         }
@@ -61,15 +61,15 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
         private bool PathFragEquals(string indexedPathFrag, string testStr)
         {
             string pathFrag = indexedPathFrag;
-            int _pos1 = indexedPathFrag.LastIndexOf("]");
-            int _pos2 = indexedPathFrag.LastIndexOf("[");
-            int _len = _pos1 - _pos2 - 1;
-            if (_len > 0)
+            int closeBracketPos = indexedPathFrag.LastIndexOf("]");
+            int openBracketPos = indexedPathFrag.LastIndexOf("[");
+            int indexLength = closeBracketPos - openBracketPos - 1;
+            if (indexLength > 0)
             {
-                string nodeIndex = indexedPathFrag.Substring(_pos2 + 1, _len);
+                string nodeIndex = indexedPathFrag.Substring(openBracketPos + 1, indexLength);
                 int numericIndex = int.Parse(nodeIndex);
                 if (numericIndex == 0)
-                    pathFrag = indexedPathFrag.Substring(0, _pos2);
+                    pathFrag = indexedPathFrag.Substring(0, openBracketPos);
             }
 
             if (indexedPathFrag == testStr ||
@@ -83,14 +83,13 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
 
         private int GetNodeStringIndex(string nodeStr)
         {
-            int _pos1 = nodeStr.LastIndexOf("]");
-            int _pos2 = nodeStr.LastIndexOf("[");
-            int _len = _pos1 - _pos2 - 1;
-            if (_len > 0)
+            int closeBracketPos = nodeStr.LastIndexOf("]");
+            int openBracketPos = nodeStr.LastIndexOf("[");
+            int indexLength = closeBracketPos - openBracketPos - 1;
+            if (indexLength > 0)
             {
-                string nodeIndex = nodeStr.Substring(_pos2 + 1, _len);
-                int numericIndex = int.Parse(nodeIndex);
-                return numericIndex;
+                string nodeIndex = nodeStr.Substring(openBracketPos + 1, indexLength);
+                return int.Parse(nodeIndex);
             }
             else
             {
@@ -118,9 +117,9 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
                     fragStr = _fragStr;
                 }
 
-                if (curNode == null && PathFragEquals(fragStr, parent.name))
+                if (curNode == null && PathFragEquals(fragStr, root.name))
                 {
-                    curNode = parent;
+                    curNode = root;
                 }
                 else if (curNode == null)
                 {
@@ -130,10 +129,10 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
                 {
                     bool foundChildInPath = false;
 
-                    int indexFromStrStr = GetNodeStringIndex(fragStr);
-                    if (indexFromStrStr > 0 && indexFromStrStr < curNode.child.Count)
+                    int indexFromFragStr = GetNodeStringIndex(fragStr);
+                    if (indexFromFragStr > 0 && indexFromFragStr < curNode.child.Count)
                     {
-                        StringTreeNode checkNode = (StringTreeNode)curNode.child[indexFromStrStr];
+                        StringTreeNode checkNode = (StringTreeNode)curNode.child[indexFromFragStr];
                         if (PathFragEquals(fragStr, checkNode.name))
                         {
                             curNode = checkNode;
@@ -188,7 +187,7 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
                     ret += "/" + thisFrag;
                 }
 
-                IndexedPathString indexedPathInfo = IsIndexedPathString(ret);
+                IndexedPathString indexedPathInfo = FindIndexedPathString(ret);
                 if (indexedPathInfo != null)
                 {
                     ret += "[" + (indexedPathInfo.curIndex - 1) + "]";
@@ -200,7 +199,7 @@ namespace Rennenor.RennenorClient.SlashXML.StringTreeUtility
             return ret;
         }
 
-        private IndexedPathString IsIndexedPathString(string path)
+        private IndexedPathString FindIndexedPathString(string path)
         {
             foreach (IndexedPathString indexedPathInfo in indexedPaths)
             {
