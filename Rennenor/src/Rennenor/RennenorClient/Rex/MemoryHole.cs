@@ -105,10 +105,10 @@ namespace Rennenor.RennenorClient.Rex
                 memHoleList.Sort();
             }
 
-            VerifyValidateAllMemHoles();
+            MergeAdjacentMemHoles();
         }
 
-        private void VerifyValidateAllMemHoles()
+        private void MergeAdjacentMemHoles()
         {
             for (int i = 0; i < memHoleList.Count - 1; i++)
             {
@@ -119,7 +119,7 @@ namespace Rennenor.RennenorClient.Rex
                     mh1.end = mh2.end;
                     memHoleList.RemoveAt(i + 1);
 
-                    VerifyValidateAllMemHoles();
+                    MergeAdjacentMemHoles();
                     
                     return;
                 }

@@ -114,7 +114,7 @@ namespace Rennenor.RennenorClient.Rex
                 {
                     _path_cur[path_cur_i] = (char)0;
                     fragI++;
-                    path_cur_i = 0 - 1;
+                    path_cur_i = -1;
                 }
 
                 path_cur_i++;
@@ -139,7 +139,7 @@ namespace Rennenor.RennenorClient.Rex
                 {
                     _path_cur[path_cur_i] = (char)0;
                     fragI++;
-                    path_cur_i = 0 - 1;
+                    path_cur_i = -1;
 
                     if (fragI == fragment)
                         break;                    

@@ -606,8 +606,8 @@ namespace Rennenor.RennenorClient.Rex
 
 			for (int i = 0; i < (int)header.numFiles; i++)
 			{
-				RexFile.File tempFile = new RexFile.File(diskFileStream);
-				fileList.Add(tempFile);
+				RexFile.File newFile = new RexFile.File(diskFileStream);
+				fileList.Add(newFile);
 			}
 
 			PathData[] pathArr = new PathData[header.numDirs];
@@ -615,11 +615,11 @@ namespace Rennenor.RennenorClient.Rex
 
 			for (int i = 0; i < (int)header.numDirs; i++)
 			{
-				RexFile.Directory tempDir = new RexFile.Directory(diskFileStream, fileList);
-				dirList.Add(tempDir);
+				RexFile.Directory newDir = new RexFile.Directory(diskFileStream, fileList);
+				dirList.Add(newDir);
 
-				pathArr[i].path = PathString.RemoveLastFragment(tempDir.Path);
-				pathArr[i].data = PathString.GetLastFragment(tempDir.Path);
+				pathArr[i].path = PathString.RemoveLastFragment(newDir.Path);
+				pathArr[i].data = PathString.GetLastFragment(newDir.Path);
 			}
 
 			diskFileStream.Close();
@@ -731,7 +731,7 @@ namespace Rennenor.RennenorClient.Rex
 
 			while (bytesTransfered < numBytesToTransfer)
 			{
-				fs.Position = (long)startRead;
+				fs.Position = startRead;
 				int bytesread = fs.Read(buf, 0, (int)Math.Min(numBytesToTransfer - bytesTransfered, 8192));
 
 				if (bytesread <= 0)
@@ -739,7 +739,7 @@ namespace Rennenor.RennenorClient.Rex
 					return false;
 				}
 
-				fs.Position = (long)startWrite;
+				fs.Position = startWrite;
 				fs.Write(buf, 0, bytesread);
 
 				bytesTransfered += bytesread;

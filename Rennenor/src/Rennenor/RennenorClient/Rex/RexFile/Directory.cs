@@ -9,7 +9,7 @@ namespace Rennenor.RennenorClient.Rex.RexFile
     public class Directory : IComparable
     {
         string pathStr = "";
-        byte[] path = new byte[1024];
+        byte[] path = new byte[pathArrLength];
         public UInt64 numFiles;
         private ArrayList fileIndexList = new ArrayList();
 
